@@ -5,7 +5,7 @@ using QuaveVio.DeviceManagement.Model;
 
 namespace QuaveVio.DeviceManagement.Contracts
 {
-    public enum ScopeType { Internal, Shared, Overridable, Editable }
+    public enum ScopeType { None, Internal, Shared, Overridable, Editable }
 
     public enum UIHintType { Textbox, MaskedTextbox, SelectList, Checkbox }
 
@@ -42,6 +42,7 @@ namespace QuaveVio.DeviceManagement.Contracts
         bool HasChangeEvent { get; set; }
         bool MultiSelect { get; set; }
         IList<SelectOption> SelectOptions { get; set; }
+        IList<string> Options { get; set; }
     }
 
     public interface IProperty
@@ -60,10 +61,14 @@ namespace QuaveVio.DeviceManagement.Contracts
         bool Enabled { get; set; }
     }
 
-    public interface IDevice
+    public interface IDeviceConfiguration
     {
         int Id { get; set; }
         string Name { get; set; }
+    }
+
+    public interface IDevice : IDeviceConfiguration
+    {
         string Address { get; set; }
         string Username { get; set; }
         string Password { get; set; }
@@ -72,13 +77,12 @@ namespace QuaveVio.DeviceManagement.Contracts
         int? ParentId { get; set; }
         bool InheritProperties { get; set; }
         bool MaintainsState { get; set; }
+        DateTime Timestamp { get; set; }
         IEnumerable<IProperty> Properties { get; set; }
     }
 
-    public interface IDeviceGroup
+    public interface IDeviceGroup : IDeviceConfiguration
     {
-        int Id { get; set; }
-        string Name { get; set; }
         int DeviceTypeId { get; set; }
         int ApplicationProfileId { get; set; }
         IEnumerable<IProperty> Properties { get; set; }
@@ -89,6 +93,7 @@ namespace QuaveVio.DeviceManagement.Contracts
         int Id { get; set; }
         string Name { get; set; }
         IEnumerable<IProperty> Properties { get; set; }
+        int GetApplicationProfileTypeId();
     }
 
     public interface IApplicationProfileType

@@ -26,6 +26,7 @@ namespace QuaveVio.DeviceManagement.Model
         public bool HasChangeEvent { get; set; }
         public bool MultiSelect { get; set; }
         public IList<SelectOption> SelectOptions { get; set; } = new List<SelectOption>();
+        public IList<string> Options { get; set; } = new List<string>();
     }
 
     public class Property : IProperty
@@ -133,7 +134,7 @@ namespace QuaveVio.DeviceManagement.Model
         }
     }
 
-    public class DeviceConfiguration
+    public class DeviceConfiguration : IDeviceConfiguration
     {
         public int Id { get; set; }
         public string Name { get; set; }
@@ -301,13 +302,6 @@ namespace QuaveVio.DeviceManagement.Model
         }
     }
 
-    public class DeviceManagementException : Exception
-    {
-        public DeviceManagementException() { }
-        public DeviceManagementException(string message) : base(message) { }
-        public DeviceManagementException(string message, Exception innerException) : base(message, innerException) { }
-    }
-
     public class ValidationException : DeviceManagementException
     {
         public ValidationException(string message) : base(message) { }
@@ -328,5 +322,15 @@ namespace QuaveVio.DeviceManagement.Model
     public class PluginValidationException : PluginException
     {
         public PluginValidationException(string message) : base(message) { }
+    }
+}
+
+namespace QuaveVio.DeviceManagement
+{
+    public class DeviceManagementException : System.Exception
+    {
+        public DeviceManagementException() { }
+        public DeviceManagementException(string message) : base(message) { }
+        public DeviceManagementException(string message, System.Exception innerException) : base(message, innerException) { }
     }
 }
