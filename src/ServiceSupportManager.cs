@@ -3,7 +3,8 @@
  * background chains: one syncs the repository with plugins and then resumes queued actions, the
  * other deletes completed jobs. Startup reports its outcome through the Ready, Stopped and Faulted
  * flags and the OnStartReady and OnFaulted callbacks. ReadyStop shuts the action queue down
- * synchronously. Both methods share a lock-guarded flag, so only one of them does its work.
+ * synchronously. Both methods share a lock-guarded flag: ReadyStart does its work once, and
+ * ReadyStop waits for no start but does its work once startup has settled (or never began).
  */
 using System;
 using System.Threading.Tasks;
@@ -127,7 +128,7 @@ namespace QuaveVio.DeviceManagement.Services
         {
             lock (_lock)
             {
-                if (_working)
+                if (_working && !Ready && !Faulted)
                 {
                     return;
                 }
