@@ -17,7 +17,7 @@ namespace QuaveVio.DeviceManagement.Contracts
 
     public enum SortOrder { Ascending, Descending }
 
-    public enum StringMatchType { Contains, Equals, ExactIgnoreCase, StartsWith }
+    public enum StringMatchType { Equals, Contains, ExactIgnoreCase, StartsWith }
 
     public enum PropertyMergeOptions { DevicePropertyCascade, ApplyGroupProperties, SourceValues, ApplyMissingCascadedProperties }
 
