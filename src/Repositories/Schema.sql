@@ -100,7 +100,7 @@ CREATE TABLE IF NOT EXISTS device (
 
 CREATE INDEX IF NOT EXISTS device_parent_id ON device (parent_id);
 
--- Property values by name; owner_kind 1 is a device, 2 a device group, 3 an application profile.
+-- Property values by name. owner_kind 1 is a device, 2 a device group, 3 an application profile.
 CREATE TABLE IF NOT EXISTS property (
     id serial PRIMARY KEY,
     owner_kind integer NOT NULL,
