@@ -60,10 +60,9 @@ namespace QuaveVio.DeviceManagement.Tests
         }
 
         [Test]
-        public void UnknownActionIsRefused()
+        public void ActionWithoutADeviceIsRefused()
         {
-            int id = _manager.AddDevice(TestSetup.NewDevice(_manager, _profile, TestSetup.NewAddress()));
-            Assert.Throws<ObjectNotFoundException>(() => _manager.PerformAction(-5, new DeviceConfiguration { Id = id, Type = ConfigurationType.Device }));
+            Assert.Throws<ValidationException>(() => _manager.PerformAction(ActionId("Touch"), new DeviceConfiguration { Type = ConfigurationType.Device }));
         }
 
         [Test]

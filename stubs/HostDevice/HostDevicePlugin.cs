@@ -25,7 +25,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
             {
                 new PropertyDefinition { Name = "Protocol", Scope = ScopeType.Editable, UIHint = UIHintType.SelectList, DefaultValue = "ssh", HasChangeEvent = true,
                     SelectOptions = new List<SelectOption> { new SelectOption { Name = "ssh" }, new SelectOption { Name = "telnet" } } },
-                new PropertyDefinition { Name = "Port", Scope = ScopeType.Editable, DataType = DataType.Integer, DefaultValue = "22" },
+                new PropertyDefinition { Name = "Port", Scope = ScopeType.Editable, DataType = DataType.Integer, DefaultValue = "22", Required = true },
                 new PropertyDefinition { Name = "AdminPassword", Scope = ScopeType.Editable, UIHint = UIHintType.MaskedTextbox },
                 new PropertyDefinition { Name = "Locked", Scope = ScopeType.Editable, DataType = DataType.Boolean, UIHint = UIHintType.Checkbox, DefaultValue = "false" },
                 new PropertyDefinition { Name = "ConfigFile", Scope = ScopeType.Editable, UIHint = UIHintType.SelectList },
@@ -155,8 +155,8 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
             }
         }
 
-        /// <summary>A change of Protocol sets Port to the protocol's port.</summary>
-        private static List<IProperty> ApplyProtocol(IEnumerable<IProperty> properties, string changedProperty)
+        /// <summary>A change of Protocol sets Port to the protocol's port; each property gets its definition.</summary>
+        private List<IProperty> ApplyProtocol(IEnumerable<IProperty> properties, string changedProperty)
         {
             var list = (properties ?? new IProperty[0]).ToList();
             var protocol = list.FirstOrDefault(p => p.Name == "Protocol");
@@ -168,6 +168,10 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
                     list.Add(port = new Property { Name = "Port" });
                 }
                 port.Value = protocol.Value == "telnet" ? "23" : "22";
+            }
+            foreach (var property in list.Where(p => p.Definition == null))
+            {
+                property.Definition = Properties.FirstOrDefault(d => d.Name == property.Name);
             }
             return list;
         }
