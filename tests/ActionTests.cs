@@ -11,18 +11,8 @@ namespace QuaveVio.DeviceManagement.Tests
 {
     /// <summary>Actions and status checks, run by the action processor through the plug-in.</summary>
     [TestFixture]
-    public class ActionTests
+    public class ActionTests : DeviceManagerTests
     {
-        private DeviceManager _manager;
-        private ApplicationProfile _profile;
-
-        [OneTimeSetUp]
-        public void SetUp()
-        {
-            _manager = new DeviceManager();
-            _profile = TestSetup.AddProfile(_manager);
-        }
-
         private int ActionId(string name)
         {
             return TestSetup.HostDeviceType(_manager).Actions.Single(a => a.Name == name).Id;

@@ -10,18 +10,8 @@ namespace QuaveVio.DeviceManagement.Tests
 {
     /// <summary>CSV import and export, and the import from the OM server's stand-in device list.</summary>
     [TestFixture]
-    public class ImportExportTests
+    public class ImportExportTests : DeviceManagerTests
     {
-        private DeviceManager _manager;
-        private ApplicationProfile _profile;
-
-        [OneTimeSetUp]
-        public void SetUp()
-        {
-            _manager = new DeviceManager();
-            _profile = TestSetup.AddProfile(_manager);
-        }
-
         [Test]
         public void CsvImportAddsTheGoodRowAndReportsTheBadOne()
         {

@@ -9,18 +9,8 @@ namespace QuaveVio.DeviceManagement.Tests
 {
     /// <summary>Jobs that DeviceManager hands to the plug-in: icons, files, property events, deletes, content.</summary>
     [TestFixture]
-    public class PluginTests
+    public class PluginTests : DeviceManagerTests
     {
-        private DeviceManager _manager;
-        private ApplicationProfile _profile;
-
-        [OneTimeSetUp]
-        public void SetUp()
-        {
-            _manager = new DeviceManager();
-            _profile = TestSetup.AddProfile(_manager);
-        }
-
         [Test]
         public void IconIsReadFromThePluginAssembly()
         {
@@ -65,6 +55,8 @@ namespace QuaveVio.DeviceManagement.Tests
             var properties = _manager.OnDevicePropertyChange(device, _profile, "Protocol");
 
             Assert.AreEqual("23", properties.Single(p => p.Name == "Port").Value);
+            var telnet = properties.Single(p => p.Name == "Protocol").Definition.SelectOptions.Single(o => o.Name == "telnet");
+            Assert.AreEqual("Telnet", telnet.DisplayName, "the option's display name comes from the translations saved at start");
         }
 
         [Test]

@@ -8,18 +8,8 @@ namespace QuaveVio.DeviceManagement.Tests
 {
     /// <summary>Jobs that store and read data, through DeviceManager and the PostgreSQL repository.</summary>
     [TestFixture]
-    public class RepositoryJobsTests
+    public class RepositoryJobsTests : DeviceManagerTests
     {
-        private DeviceManager _manager;
-        private ApplicationProfile _profile;
-
-        [OneTimeSetUp]
-        public void SetUp()
-        {
-            _manager = new DeviceManager();
-            _profile = TestSetup.AddProfile(_manager);
-        }
-
         [Test]
         public void DeviceIsAddedReadChangedAndDeleted()
         {

@@ -68,4 +68,18 @@ namespace QuaveVio.DeviceManagement.Tests
             return string.Format("127.{0}.{1}.{2}", bytes[0], bytes[1], Math.Max((int)bytes[2], 1));
         }
     }
+
+    /// <summary>Tests with a DeviceManager and an application profile of their own.</summary>
+    public abstract class DeviceManagerTests
+    {
+        protected DeviceManager _manager;
+        protected ApplicationProfile _profile;
+
+        [OneTimeSetUp]
+        public void SetUp()
+        {
+            _manager = new DeviceManager();
+            _profile = TestSetup.AddProfile(_manager);
+        }
+    }
 }

@@ -3,8 +3,7 @@
 # tools/start-postgres.sh started; ends with the line "N passed, N failed".
 set -e
 cd "$(dirname "$0")/.."
-dotnet build host/Host.csproj -nologo -v q
-dotnet build tests/Backend.Tests.csproj -nologo -v q
+dotnet build Backend.sln -nologo -v q
 set +e
 mono "$HOME/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe" tests/bin/Debug/net48/Backend.Tests.dll \
   --noheader --result=tests/bin/TestResult.xml | tee tests/bin/test-output.txt
