@@ -1,5 +1,6 @@
 using System.Linq;
 using NUnit.Framework;
+using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Model.Search;
 using QuaveVio.DeviceManagement.Services;
@@ -82,13 +83,23 @@ namespace QuaveVio.DeviceManagement.Tests
         [Test]
         public void ProfileIsAddedFoundByNameChangedAndDeleted()
         {
-            var profile = TestSetup.AddProfile(_manager);
+            var typeId = _manager.GetApplicationProfileTypes().First(t => t.DeviceType.Name == "HostDevice").Id;
+            var profile = new ApplicationProfile { Name = TestSetup.Unique("profile"), ApplicationProfileTypeId = typeId,
+                Properties = new IProperty[] { new Property { Name = "Site", Value = "Building 7" } } };
+            profile = _manager.GetApplicationProfile(_manager.AddApplicationProfile(profile));
+            Assert.AreEqual("Building 7", profile.Properties.Single(p => p.Name == "Site").Value);
             Assert.AreEqual(profile.Id, _manager.GetApplicationProfileByName(profile.Name).Id);
-            Assert.Throws<ValidationException>(() => _manager.AddApplicationProfile(new ApplicationProfile { Name = profile.Name, ApplicationProfileTypeId = profile.ApplicationProfileTypeId }));
+            Assert.Throws<ValidationException>(() => _manager.AddApplicationProfile(new ApplicationProfile { Name = profile.Name, ApplicationProfileTypeId = typeId }));
+            Assert.Throws<ValidationException>(() => _manager.AddApplicationProfile(new ApplicationProfile { Name = TestSetup.Unique("profile"), ApplicationProfileTypeId = typeId,
+                Properties = new IProperty[] { new Property { Name = "Nope", Value = "x" } } }));
 
             profile.Name = TestSetup.Unique("profile");
+            profile.Properties = new IProperty[] { new Property { Name = "Site", Value = "Building 9" } };
+            Assert.AreEqual("Building 9", _manager.OnEditApplicationProfile(profile).Single(p => p.Name == "Site").Value);
             _manager.UpdateApplicationProfile(profile.Id, profile);
-            Assert.AreEqual(profile.Name, _manager.GetApplicationProfile(profile.Id).Name);
+            var stored = _manager.GetApplicationProfile(profile.Id);
+            Assert.AreEqual(profile.Name, stored.Name);
+            Assert.AreEqual("Building 9", stored.Properties.Single(p => p.Name == "Site").Value);
 
             _manager.DeleteApplicationProfile(profile);
             Assert.AreEqual(0, _manager.SearchApplicationProfiles(new ApplicationProfileSearchCriteria { ApplicationProfileId = profile.Id }).TotalItems);

@@ -176,6 +176,21 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
             return list;
         }
 
+        /// <summary>Each profile property gets its definition; one the profile type does not define is refused.</summary>
+        private List<IProperty> WithProfileDefinitions(ApplicationProfile appProfile)
+        {
+            var list = (appProfile.Properties ?? new IProperty[0]).ToList();
+            foreach (var property in list.Where(p => p.Definition == null))
+            {
+                property.Definition = ApplicationDefinition.Properties.FirstOrDefault(d => d.Name == property.Name);
+                if (property.Definition == null)
+                {
+                    throw new PluginValidationException("The property " + property.Name + " is not defined.");
+                }
+            }
+            return list;
+        }
+
         public List<IProperty> OnDevicePropertyChange(Device device, ApplicationProfile appProfile, string changedProperty)
         {
             return ApplyProtocol(device.Properties, changedProperty);
@@ -188,7 +203,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
 
         public List<IProperty> OnApplicationProfilePropertyChange(ApplicationProfile appProfile, string changedProperty)
         {
-            return appProfile.Properties.ToList();
+            return WithProfileDefinitions(appProfile);
         }
 
         public List<IProperty> OnBeforeValidateDeviceProperties(Device device, ApplicationProfile appProfile)
@@ -203,7 +218,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
 
         public List<IProperty> OnBeforeValidateApplicationProfileProperties(ApplicationProfile appProfile)
         {
-            return appProfile.Properties.ToList();
+            return WithProfileDefinitions(appProfile);
         }
 
         public List<IProperty> OnEditDevice(Device device, ApplicationProfile appProfile)
@@ -218,7 +233,7 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
 
         public List<IProperty> OnEditApplicationProfile(ApplicationProfile appProfile)
         {
-            return appProfile.Properties.ToList();
+            return WithProfileDefinitions(appProfile);
         }
 
         /// <summary>A device whose Locked property is true is kept.</summary>
