@@ -169,9 +169,16 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
                 }
                 port.Value = protocol.Value == "telnet" ? "23" : "22";
             }
+            return WithDefinitions(list, Properties);
+        }
+
+        /// <summary>Each property without a definition gets the one of its name, if there is one.</summary>
+        private static List<IProperty> WithDefinitions(IEnumerable<IProperty> properties, IEnumerable<IPropertyDefinition> definitions)
+        {
+            var list = (properties ?? new IProperty[0]).ToList();
             foreach (var property in list.Where(p => p.Definition == null))
             {
-                property.Definition = Properties.FirstOrDefault(d => d.Name == property.Name);
+                property.Definition = definitions.FirstOrDefault(d => d.Name == property.Name);
             }
             return list;
         }
@@ -179,14 +186,11 @@ namespace QuaveVio.DeviceManagement.Plugins.Host
         /// <summary>Each profile property gets its definition; one the profile type does not define is refused.</summary>
         private List<IProperty> WithProfileDefinitions(ApplicationProfile appProfile)
         {
-            var list = (appProfile.Properties ?? new IProperty[0]).ToList();
-            foreach (var property in list.Where(p => p.Definition == null))
+            var list = WithDefinitions(appProfile.Properties, ApplicationDefinition.Properties);
+            var undefined = list.FirstOrDefault(p => p.Definition == null);
+            if (undefined != null)
             {
-                property.Definition = ApplicationDefinition.Properties.FirstOrDefault(d => d.Name == property.Name);
-                if (property.Definition == null)
-                {
-                    throw new PluginValidationException("The property " + property.Name + " is not defined.");
-                }
+                throw new PluginValidationException("The property " + undefined.Name + " is not defined.");
             }
             return list;
         }
