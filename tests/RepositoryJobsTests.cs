@@ -83,10 +83,8 @@ namespace QuaveVio.DeviceManagement.Tests
         [Test]
         public void ProfileIsAddedFoundByNameChangedAndDeleted()
         {
-            var typeId = _manager.GetApplicationProfileTypes().First(t => t.DeviceType.Name == "HostDevice").Id;
-            var profile = new ApplicationProfile { Name = TestSetup.Unique("profile"), ApplicationProfileTypeId = typeId,
-                Properties = new IProperty[] { new Property { Name = "Site", Value = "Building 7" } } };
-            profile = _manager.GetApplicationProfile(_manager.AddApplicationProfile(profile));
+            var profile = TestSetup.AddProfile(_manager, new Property { Name = "Site", Value = "Building 7" });
+            var typeId = profile.ApplicationProfileTypeId;
             Assert.AreEqual("Building 7", profile.Properties.Single(p => p.Name == "Site").Value);
             Assert.AreEqual(profile.Id, _manager.GetApplicationProfileByName(profile.Name).Id);
             Assert.Throws<ValidationException>(() => _manager.AddApplicationProfile(new ApplicationProfile { Name = profile.Name, ApplicationProfileTypeId = typeId }));

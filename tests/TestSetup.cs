@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using NUnit.Framework;
+using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Services;
 
@@ -29,10 +30,10 @@ namespace QuaveVio.DeviceManagement.Tests
         }
 
         /// <summary>Adds an application profile of the stand-in plug-in's profile type.</summary>
-        public static ApplicationProfile AddProfile(DeviceManager manager)
+        public static ApplicationProfile AddProfile(DeviceManager manager, params IProperty[] properties)
         {
             var profileType = manager.GetApplicationProfileTypes().First(t => t.DeviceType.Name == "HostDevice");
-            var profile = new ApplicationProfile { Name = Unique("profile"), ApplicationProfileTypeId = profileType.Id };
+            var profile = new ApplicationProfile { Name = Unique("profile"), ApplicationProfileTypeId = profileType.Id, Properties = properties };
             profile.Id = manager.AddApplicationProfile(profile);
             return manager.GetApplicationProfile(profile.Id);
         }
