@@ -99,6 +99,12 @@ namespace QuaveVio.DeviceManagement.Services
             // performed again.
             Action<Task> continuation = (previousTask) =>
                 {
+                    if(previousTask.IsFaulted)
+                    {
+                        foreach(Exception ex in previousTask.Exception.InnerExceptions)
+                            _logger.LogError(ex);
+                    }
+
                     // Re-queue actions that were process queued when the service shutdown
                     _logger.LogInformation("Resuming action queue with service startup.");
                     // Only jobs with Queued status are picked up, newest log entries first.
@@ -126,9 +132,14 @@ namespace QuaveVio.DeviceManagement.Services
             {
                 if(!doSyncronously)
                 {
-                    // Resume returns at once here; exceptions raised inside the tasks reach the
-                    // catch below only through Wait.
-                    Task.Factory.StartNew(callback).ContinueWith(continuation);
+                    // Resume returns at once here; exceptions raised inside the tasks are logged
+                    // by the last continuation.
+                    Task.Factory.StartNew(callback).ContinueWith(continuation).ContinueWith(task =>
+                        {
+                            _logger.LogInformation("One or more action queue tasks failed. See error log for more information.");
+                            foreach(Exception ex in task.Exception.InnerExceptions)
+                                _logger.LogError(ex);
+                        }, TaskContinuationOptions.OnlyOnFaulted);
                 }
                 else    // Used for unit tests only
                 {

@@ -713,6 +713,7 @@ namespace QuaveVio.DeviceManagement.Services
                 //When all the previous actions are complete, perform the desired action
                 Task<Guid> taskFive = Task.Factory.ContinueWhenAll(new Task[] { taskTwo, taskThree, taskFour }, (data) =>
                 {
+                    Task.WaitAll(data);
                     var jobId = new Guid();
                     if (action != null && appProfile != null && devices != null && devices.Count > 0)
                     {
@@ -771,7 +772,7 @@ namespace QuaveVio.DeviceManagement.Services
             catch (AggregateException ae)
             {
                 ServiceException serviceException = null;
-                foreach (Exception e in ae.InnerExceptions)
+                foreach (Exception e in ae.Flatten().InnerExceptions)
                 {
                     if (e is ServiceException)
                     {
@@ -1021,14 +1022,16 @@ namespace QuaveVio.DeviceManagement.Services
                             {
                                 //Load the device config before the action was performed, just in case it might have been replaced with a new device properties config object.
                                 var newDevice = _repository.GetDevice(actionContext.Device.Id);
-                                newDevice.Password = Decrypt(newDevice.Password);
+                                var deviceType = _repository.GetDeviceType(actionContext.Device.DeviceTypeId);
+                                if (newDevice != null)
+                                {
+                                    newDevice.Password = Decrypt(newDevice.Password);
 
-                                var deviceType = _repository.GetDeviceType(newDevice.DeviceTypeId);
-
-                                IEnumerable<IProperty> dev = newDevice.Properties;
-                                LookupPropertyDefinitions(ref dev, deviceType.Properties);
-                                DecryptMaskedProperties(ref dev);
-                                newDevice.Properties = dev;
+                                    IEnumerable<IProperty> dev = newDevice.Properties;
+                                    LookupPropertyDefinitions(ref dev, deviceType.Properties);
+                                    DecryptMaskedProperties(ref dev);
+                                    newDevice.Properties = dev;
+                                }
 
                                 var newAppProfile = _repository.GetApplicationProfile(actionContext.ApplicationProfile.Id);
 
@@ -1313,6 +1316,10 @@ namespace QuaveVio.DeviceManagement.Services
 
         internal static string Encrypt(string value)
         {
+            if (!string.IsNullOrEmpty(value) && value.StartsWith(_encryptionToken) && value.EndsWith(_encryptionToken))
+            {
+                return value;
+            }
             if (!string.IsNullOrEmpty(value))
             {
                 string tempKey = TripleDesCrypt.Encrypt(value, _cryptKey);
@@ -1424,7 +1431,7 @@ namespace QuaveVio.DeviceManagement.Services
                         IsFolder = true,
                         Size = 0,
                         FullPath = cDirInfo.FullName,
-                        DateModified = cDirInfo.LastAccessTime,
+                        DateModified = cDirInfo.LastWriteTime,
                     };
                     list.Add(di);
                 }
@@ -1444,7 +1451,7 @@ namespace QuaveVio.DeviceManagement.Services
                     var fi = new FolderItem
                     {
                         Name = cFileInfo.Name,
-                        DateModified = cFileInfo.LastAccessTime,
+                        DateModified = cFileInfo.LastWriteTime,
                         Size = cFileInfo.Length,
                         FullPath = cFileInfo.FullName,
                         IsFolder = false,
@@ -1486,7 +1493,8 @@ namespace QuaveVio.DeviceManagement.Services
             }
 
             var items = EnumerateFolderItems(deviceTypeName);
-            _deviceTypeCache.AddOrUpdate(plugin.Id, new List<IFolderItem>(items), (key, existingVal) => new List<IFolderItem>(items));
+            var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
+            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         public void RenameFolderItem(string deviceTypeName, string oldName, string newName, bool isFolder, string subFolder = null)
@@ -1522,7 +1530,8 @@ namespace QuaveVio.DeviceManagement.Services
                 Directory.Move(oldFolderPath, newFolderPath);
             }
             var items = EnumerateFolderItems(deviceTypeName);
-            _deviceTypeCache.AddOrUpdate(plugin.Id, new List<IFolderItem>(items), (key, existingVal) => new List<IFolderItem>(items));
+            var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
+            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         public void SaveFile(string deviceTypeName, string fileName, byte[] arrBytes, string subFolder = null)
@@ -1541,7 +1550,8 @@ namespace QuaveVio.DeviceManagement.Services
             plugin.OnAfterUploadFolderItem(item);
 
             var items = EnumerateFolderItems(deviceTypeName);
-            _deviceTypeCache.AddOrUpdate(plugin.Id, new List<IFolderItem>(items), (key, existingVal) => new List<IFolderItem>(items));
+            var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
+            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         private string GetPluginFullPath(string deviceTypeName, string subFolder)
@@ -1632,7 +1642,10 @@ namespace QuaveVio.DeviceManagement.Services
             foreach (var subDirectory in directoryInfo.GetDirectories())
             {
                 this.DeleteDirectory(subDirectory.FullName);
-                subDirectory.Delete();
+                if (Directory.Exists(subDirectory.FullName))
+                {
+                    subDirectory.Delete();
+                }
             }
 
             if (Directory.Exists(directoryPath))
@@ -1948,6 +1961,11 @@ namespace QuaveVio.DeviceManagement.Services
                             {
                                 device.InheritProperties = false;
                             }
+                            device.Password = Encrypt(device.Password);
+                            IEnumerable<IProperty> prop = device.Properties;
+                            LookupPropertyDefinitions(ref prop, GetDeviceType(device.DeviceTypeId).Properties);
+                            EncryptMaskedProperties(ref prop);
+                            device.Properties = prop;
                             _repository.UpdateDevice(d.Id, ref device);
                         }
                     }
@@ -2190,6 +2208,12 @@ namespace QuaveVio.DeviceManagement.Services
                 var newProps = filteredProperties.Select(propDef => (PropertyDefinition)propDef).Select(propDef => QuaveVio.DeviceManagement.Model.ModelExtensions.ToProperty(propDef)).Cast<IProperty>().ToList();
                 device.Properties = MergeBackProperties(newProps, returnProperties);
             }
+
+            device.Password = Encrypt(device.Password);
+            IEnumerable<IProperty> prop = device.Properties;
+            LookupPropertyDefinitions(ref prop, deviceType.Properties);
+            EncryptMaskedProperties(ref prop);
+            device.Properties = prop;
 
             _repository.UpdateDevice(deviceId, ref device);
         }

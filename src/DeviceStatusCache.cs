@@ -117,14 +117,11 @@ namespace QuaveVio.DeviceManagement.Services
                 };
 
                 // Update the cache
-                if(_deviceCache.ContainsKey(device.Id))
-                {
-                    DeviceStatusInfo tempValue;
-                    _deviceCache.TryRemove(device.Id, out tempValue);
-                }
+                DeviceStatusInfo tempValue;
+                bool cached = _deviceCache.TryGetValue(device.Id, out tempValue);
 
-                // Only one thread to succeed with the TryAdd will go forward to update the status.
-                if(_deviceCache.TryAdd(device.Id, cachedValue))
+                // Only one thread to succeed with the TryUpdate or TryAdd will go forward to update the status.
+                if(cached ? _deviceCache.TryUpdate(device.Id, cachedValue, tempValue) : _deviceCache.TryAdd(device.Id, cachedValue))
                     RefreshStatus(device);
             }
 

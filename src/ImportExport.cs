@@ -33,7 +33,7 @@ namespace QuaveVio.DeviceManagement.Services
         {
             var appProfileCache = new ConcurrentBag<ApplicationProfile>();
             var groupCache = new ConcurrentBag<DeviceGroup>();
-            var tmpFile = Path.GetTempPath() + Path.GetFileName(importFile.Name);
+            var tmpFile = Path.GetTempFileName();
             var imports = new List<ImportStatus>();
             try
             {
@@ -132,11 +132,14 @@ namespace QuaveVio.DeviceManagement.Services
                             importStatus.Device = newDevice;
                             importStatus.Device.Password = DeviceManager.Decrypt(importStatus.Device.Password);
 
-                            var devType = GetDeviceType(importStatus.Device.DeviceTypeId);
-                            var deviceProps = importStatus.Device.Properties;
-                            DeviceManager.LookupPropertyDefinitions(ref deviceProps, devType.Properties);
-                            DeviceManager.DecryptMaskedProperties(ref deviceProps);
-                            importStatus.Device.Properties = deviceProps;
+                            if (importStatus.Device.DeviceTypeId > 0)
+                            {
+                                var devType = GetDeviceType(importStatus.Device.DeviceTypeId);
+                                var deviceProps = importStatus.Device.Properties;
+                                DeviceManager.LookupPropertyDefinitions(ref deviceProps, devType.Properties);
+                                DeviceManager.DecryptMaskedProperties(ref deviceProps);
+                                importStatus.Device.Properties = deviceProps;
+                            }
 
                             lock (imports)
                             {
@@ -246,7 +249,10 @@ namespace QuaveVio.DeviceManagement.Services
             if (group == null)
             {
                 group = GetDeviceGroup(groupName, applicationProfileId, groupId);
-                cache.Add(group);
+                if (group != null)
+                {
+                    cache.Add(group);
+                }
             }
             return group;
         }
@@ -360,7 +366,7 @@ namespace QuaveVio.DeviceManagement.Services
                         }
                     }
 
-                    foreach (var sourceDevice in omDevices)
+                    foreach (var sourceDevice in omDevices ?? new List<OMDevice>())
                     {
                         var importStatus = new ImportStatus { ErrorMessage = "", Succeeded = false };
 

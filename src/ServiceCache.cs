@@ -26,8 +26,8 @@ namespace QuaveVio.DeviceManagement.Services
     public class ServiceCache
     {
         /// <summary>
-        /// Maps a culture code to the profile type list localized for it. Entries are only added
-        /// through TryAdd, so the first list stored for a culture stays.
+        /// Maps a culture code to the profile type list localized for it. Each load replaces the
+        /// list stored for its culture.
         /// </summary>
         private static readonly ConcurrentDictionary<string, IEnumerable<IApplicationProfileType>> LocalizedAppTypes;
         
@@ -39,7 +39,7 @@ namespace QuaveVio.DeviceManagement.Services
         /// Holds every stored option translation and is replaced as a whole by each successful
         /// LoadTranslationData call. When a load throws, this keeps its previous value.
         /// </summary>
-        private static List<StringTranslation> propertyOptionTranslations;
+        private static List<StringTranslation> propertyOptionTranslations = new List<StringTranslation>();
 
         /// <summary>
         /// Option names that get no missing-translation warning when they fall back to their raw
@@ -149,7 +149,7 @@ namespace QuaveVio.DeviceManagement.Services
             {
                 Logger.LogInformation("Caching application profile types and device types with translations.");
                 // Each supported culture runs on its own parallel branch. The branch sets the
-                // thread culture, fetches profile types, localizes profile options under "APTP"
+                // thread culture (and restores it after), fetches profile types, localizes profile options under "APTP"
                 // and device-type options under "DTP", then stores the list under the culture
                 // code. An exception in any branch reaches the catch as an AggregateException and
                 // is logged, and cultures not yet stored stay uncached.
@@ -157,20 +157,25 @@ namespace QuaveVio.DeviceManagement.Services
                     SupportedCultureCodes,
                     cultureCode =>
                     {
+                        var callerCulture = Thread.CurrentThread.CurrentCulture;
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(cultureCode);
-                        var appProfileTypes = Repository.GetApplicationProfileTypes(true);
-                        foreach(var appProfileType in appProfileTypes)
+                        try
                         {
-                            var plugin = Plugins.FirstOrDefault(p => ((IDeviceType) p).Name == appProfileType.DeviceType.Name);
-                            LocalizePropertyOptionList(plugin, appProfileType.Properties, cultureCode, "APTP");
-                            LocalizePropertyOptionList(plugin, appProfileType.DeviceType.Properties, cultureCode, "DTP");
+                            var appProfileTypes = Repository.GetApplicationProfileTypes(true);
+                            foreach(var appProfileType in appProfileTypes)
+                            {
+                                var plugin = Plugins.FirstOrDefault(p => ((IDeviceType) p).Name == appProfileType.DeviceType.Name);
+                                LocalizePropertyOptionList(plugin, appProfileType.Properties, cultureCode, "APTP");
+                                LocalizePropertyOptionList(plugin, appProfileType.DeviceType.Properties, cultureCode, "DTP");
+                            }
+                            // A reload while the culture is still cached replaces the earlier list.
+                            LocalizedAppTypes[cultureCode] = appProfileTypes;
+                            Logger.LogInformation($"Added localized application types for culture {cultureCode}.");
                         }
-                        // TryAdd fails when a reload runs while the culture is still cached. In
-                        // that case the earlier list is kept and only a message is logged.
-                        Logger.LogInformation(
-                            LocalizedAppTypes.TryAdd(cultureCode, appProfileTypes)
-                                ? $"Added localized application types for culture {cultureCode}."
-                                : $"Unable to add localized application types for culture {cultureCode} since it already is present.");
+                        finally
+                        {
+                            Thread.CurrentThread.CurrentCulture = callerCulture;
+                        }
                     });
             }
             catch (AggregateException e)
@@ -252,9 +257,10 @@ namespace QuaveVio.DeviceManagement.Services
             {
                 propertyOptionTranslations = Repository.GetPropertyOptionDisplayNames();
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 Logger.LogInformation("Unable to load property option list translations. See service error log for error details.");
+                Logger.LogError(e);
             }
         }
 

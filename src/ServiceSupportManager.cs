@@ -64,6 +64,8 @@ namespace QuaveVio.DeviceManagement.Services
                 }).ContinueWith(
                 previousTask =>
                 {
+                    // A failed sync faults this step too, so the handler below logs it.
+                    previousTask.Wait();
                     _logger.LogInformation("Preparing to restart any actions that have been suspended.");
                     new ActionQueueSupport().Resume(doSyncronously);
                     // Ready is set only after both the plugin sync and the resume have finished.
@@ -71,12 +73,11 @@ namespace QuaveVio.DeviceManagement.Services
                     Ready = true;
                     Stopped = !Ready;
                     OnStartReady?.Invoke();
-                },
-                TaskContinuationOptions.NotOnFaulted)
+                })
                 .ContinueWith(previousTask =>
                 {
-                    // This handler is attached to the resume continuation, so it runs when
-                    // resuming or the OnStartReady callback throws. Flatten unwraps nested
+                    // This handler is attached to the resume continuation, so it runs when the
+                    // sync, resuming or the OnStartReady callback throws. Flatten unwraps nested
                     // aggregates so each exception is logged.
                     Faulted = true;
                     Stopped = true;

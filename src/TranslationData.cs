@@ -87,8 +87,8 @@ namespace QuaveVio.DeviceManagement.Services
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return this.PluginName.GetHashCode() ^ this.ObjectId
-				^ this.ObjectType.GetHashCode() ^ this.Name.GetHashCode() ^ this.Value.GetHashCode() ^ this.CultureCode.GetHashCode();
+			return (this.PluginName ?? "").GetHashCode() ^ this.ObjectId
+				^ (this.ObjectType ?? "").GetHashCode() ^ (this.Name ?? "").GetHashCode() ^ (this.Value ?? "").GetHashCode() ^ (this.CultureCode ?? "").GetHashCode();
 		}
     }
 }
