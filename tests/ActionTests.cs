@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using NUnit.Framework;
 using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Model.Search;
+using QuaveVio.DeviceManagement.Repositories;
 using QuaveVio.DeviceManagement.Services;
 
 namespace QuaveVio.DeviceManagement.Tests
@@ -53,6 +56,32 @@ namespace QuaveVio.DeviceManagement.Tests
         public void ActionWithoutADeviceIsRefused()
         {
             Assert.Throws<ValidationException>(() => _manager.PerformAction(ActionId("Touch"), new DeviceConfiguration { Type = ConfigurationType.Device }));
+            int id = _manager.AddDevice(TestSetup.NewDevice(_manager, _profile, TestSetup.NewAddress()));
+            Assert.Throws<ServiceException>(() => _manager.PerformAction(-1, new DeviceConfiguration { Id = id, Type = ConfigurationType.Device }), "an action the type lacks");
+        }
+
+        [Test]
+        public void ResumeRequeuesAQueuedJobAndLogsOneItCannot()
+        {
+            var device = _manager.GetDevice(_manager.AddDevice(TestSetup.NewDevice(_manager, _profile, TestSetup.NewAddress())));
+            var repository = new SqlRepository();
+            var lost = new Job { JobId = Guid.NewGuid(), DeviceId = device.Id, ActionId = -1, ActionName = "Gone", Status = JobStatusCode.Queued, Created = DateTime.Now.AddMinutes(-1) };
+            var queued = new Job { JobId = Guid.NewGuid(), DeviceId = device.Id, ActionId = ActionId("Touch"), ActionName = "Touch", Status = JobStatusCode.Queued, Created = DateTime.Now };
+            repository.AddJob(lost);
+            repository.AddJob(queued);
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DeviceManagement.log");
+            Func<int> failures = () => Regex.Matches(File.ReadAllText(log), "One or more action queue tasks failed").Count;
+            int before = failures();
+            try
+            {
+                new ActionQueueSupport().Resume();
+                Assert.IsTrue(TestSetup.WaitFor(() => Completed(queued.JobId, device.Id)), "the queued job runs again");
+                Assert.IsTrue(TestSetup.WaitFor(() => failures() > before), "the job that cannot run again is logged");
+            }
+            finally
+            {
+                repository.DeleteJob(lost);
+            }
         }
 
         [Test]

@@ -15,14 +15,22 @@ namespace QuaveVio.DeviceManagement.Tests
         [Test]
         public void CsvImportAddsTheGoodRowAndReportsTheBadOne()
         {
-            string good = TestSetup.NewAddress(), bad = TestSetup.NewAddress();
+            string good = TestSetup.NewAddress(), bad = TestSetup.NewAddress(), noProfile = TestSetup.NewAddress(), name = TestSetup.Unique("import") + ".csv";
+            string[] ungrouped = { TestSetup.NewAddress(), TestSetup.NewAddress(), TestSetup.NewAddress() };
             var csv = "Name,IP,ApplicationProfile,DeviceType,DeviceGroup,Properties,InheritPropertyFromGroup,SerialNumber,Username,Password\n"
                 + TestSetup.Unique("good") + "," + good + "," + _profile.Name + ",HostDevice,,Port=2022,N,SN-1,admin,pw\n"
-                + TestSetup.Unique("bad") + "," + bad + "," + _profile.Name + ",HostDevice,,Port=twenty,N,SN-2,admin,pw\n";
+                + TestSetup.Unique("bad") + "," + bad + "," + _profile.Name + ",HostDevice,,Port=twenty,N,SN-2,admin,pw\n"
+                + TestSetup.Unique("lost") + "," + noProfile + ",no such profile,HostDevice,,Port=2022,N,SN-3,admin,pw\n"
+                + string.Concat(ungrouped.Select(a => TestSetup.Unique("ungrouped") + "," + a + "," + _profile.Name + ",HostDevice,no such group,Port=2022,N,SN-4,admin,pw\n"));
+            string stale = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(stale, csv + csv.Replace(_profile.Name, "stale rows"));
 
-            var statuses = _manager.ImportDevices(new BufferedFile { Name = TestSetup.Unique("import") + ".csv", Data = Encoding.UTF8.GetBytes(csv) });
+            var statuses = _manager.ImportDevices(new BufferedFile { Name = name, Data = Encoding.UTF8.GetBytes(csv) });
+            File.Delete(stale);
 
-            Assert.AreEqual(2, statuses.Count);
+            Assert.AreEqual(6, statuses.Count, "a stale temp file of the same name adds no rows");
+            Assert.IsFalse(statuses.Single(s => s.Device.Address == noProfile).Succeeded, "a row whose profile is missing fails alone");
+            Assert.IsTrue(statuses.Where(s => ungrouped.Contains(s.Device.Address)).All(s => s.Succeeded), "a missing group is not cached");
             var goodStatus = statuses.Single(s => s.Device.Address == good);
             Assert.IsTrue(goodStatus.Succeeded, goodStatus.ErrorMessage);
             Assert.AreEqual("2022", _manager.GetDevice(good).Properties.Single(p => p.Name == "Port").Value);

@@ -3,6 +3,7 @@ using NUnit.Framework;
 using QuaveVio.DeviceManagement.Contracts;
 using QuaveVio.DeviceManagement.Model;
 using QuaveVio.DeviceManagement.Model.Search;
+using QuaveVio.DeviceManagement.Repositories;
 using QuaveVio.DeviceManagement.Services;
 
 namespace QuaveVio.DeviceManagement.Tests
@@ -15,11 +16,16 @@ namespace QuaveVio.DeviceManagement.Tests
         public void DeviceIsAddedReadChangedAndDeleted()
         {
             var device = TestSetup.NewDevice(_manager, _profile, TestSetup.NewAddress());
+            device.Properties = new[] { new Property { Name = "Port", Value = "2222" }, new Property { Name = "AdminPassword", Value = "hunter2" } };
             int id = _manager.AddDevice(device);
 
             var stored = _manager.GetDevice(id);
             Assert.AreEqual(device.Name, stored.Name);
             Assert.AreEqual("secret", stored.Password, "the password is stored encrypted and read back plain");
+            Assert.AreEqual("hunter2", stored.Properties.Single(p => p.Name == "AdminPassword").Value);
+            var raw = new SqlRepository().GetDevice(id);
+            Assert.AreNotEqual("secret", raw.Password, "the plug-in's save event does not store it plain");
+            Assert.AreNotEqual("hunter2", raw.Properties.Single(p => p.Name == "AdminPassword").Value);
             Assert.AreEqual("2222", stored.Properties.Single(p => p.Name == "Port").Value);
 
             stored.Name = TestSetup.Unique("renamed");
@@ -73,11 +79,19 @@ namespace QuaveVio.DeviceManagement.Tests
             var storedMember = stored.Devices.Single();
             Assert.AreEqual(member.Address, storedMember.Address);
             Assert.AreEqual("8022", storedMember.Properties.Single(p => p.Name == "Port").Value);
+            Assert.AreEqual("secret", _manager.GetDevice(storedMember.Id).Password, "encrypted once");
 
             Assert.Throws<ValidationException>(() => _manager.AddDeviceGroup(new DeviceGroup { Name = group.Name, DeviceTypeId = group.DeviceTypeId, ApplicationProfileId = _profile.Id }));
 
             _manager.DeleteDeviceGroup(stored, true);
             Assert.AreEqual(0, _manager.SearchDeviceGroups(new DeviceGroupSearchCriteria { DeviceGroupName = group.Name }).TotalItems);
+
+            var kept = new DeviceGroup { Name = TestSetup.Unique("group"), DeviceTypeId = group.DeviceTypeId, ApplicationProfileId = _profile.Id,
+                Devices = new[] { TestSetup.NewDevice(_manager, _profile, TestSetup.NewAddress()) } };
+            _manager.DeleteDeviceGroup(_manager.GetDeviceGroup(_manager.AddDeviceGroup(kept)));
+            var keptDevice = _manager.GetDevice(kept.Devices.Single().Address);
+            Assert.AreEqual("secret", keptDevice.Password);
+            Assert.AreNotEqual("secret", new SqlRepository().GetDevice(keptDevice.Id).Password, "a device kept from a deleted group stays encrypted");
         }
 
         [Test]

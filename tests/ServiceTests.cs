@@ -1,5 +1,10 @@
+using System;
+using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Npgsql;
 using NUnit.Framework;
 using QuaveVio.DeviceManagement.Services;
 
@@ -18,6 +23,65 @@ namespace QuaveVio.DeviceManagement.Tests
             Assert.IsTrue(deviceType.Enabled);
             Assert.IsTrue(deviceType.Actions.Any(a => a.Name == "Touch"));
             Assert.IsTrue(deviceType.Properties.Any(p => p.Name == "Port"));
+        }
+
+        [Test]
+        public void StartWithAnUnreachableDatabaseIsFaulted()
+        {
+            string config = Path.Combine(Path.GetTempPath(), TestSetup.Unique("unreachable") + ".config");
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("Port=55432", "Port=1"));
+            var domain = AppDomain.CreateDomain("unreachable", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.DoCallBack(StartAndKeepFaulted);
+                Assert.IsTrue((bool)domain.GetData("Faulted"), "a failed plug-in sync marks the start faulted");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
+            }
+        }
+
+        private static void StartAndKeepFaulted()
+        {
+            ServiceSupportManager.ReadyStart(true);
+            AppDomain.CurrentDomain.SetData("Faulted", ServiceSupportManager.Faulted);
+        }
+
+        [Test]
+        public void ReloadBeforeTheServiceIsReadyServesTheStoredTypesInTheCallersCulture()
+        {
+            var manager = new DeviceManager();
+            var type = TestSetup.HostDeviceType(manager);
+            var culture = Thread.CurrentThread.CurrentCulture;
+            ServiceSupportManager.Ready = false;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                SetOrganization(type.Id, type.Organization + " (moved)");
+                Assert.AreEqual(type.Organization + " (moved)", TestSetup.HostDeviceType(manager).Organization);
+                Assert.AreEqual("de-DE", Thread.CurrentThread.CurrentCulture.Name);
+            }
+            finally
+            {
+                SetOrganization(type.Id, type.Organization);
+                manager.GetDeviceTypes();
+                ServiceSupportManager.Ready = true;
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        private static void SetOrganization(int deviceTypeId, string organization)
+        {
+            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["DeviceManagement"].ConnectionString))
+            using (var command = new NpgsqlCommand("UPDATE device_type SET organization = @organization WHERE id = @id", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("organization", organization);
+                command.Parameters.AddWithValue("id", deviceTypeId);
+                command.ExecuteNonQuery();
+            }
         }
 
         [Test]
