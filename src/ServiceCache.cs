@@ -149,7 +149,7 @@ namespace QuaveVio.DeviceManagement.Services
             {
                 Logger.LogInformation("Caching application profile types and device types with translations.");
                 // Each supported culture runs on its own parallel branch. The branch sets the
-                // thread culture (and restores it after), fetches profile types, localizes profile options under "APTP"
+                // thread culture, fetches profile types, localizes profile options under "APTP"
                 // and device-type options under "DTP", then stores the list under the culture
                 // code. An exception in any branch reaches the catch as an AggregateException and
                 // is logged, and cultures not yet stored stay uncached.
@@ -157,25 +157,17 @@ namespace QuaveVio.DeviceManagement.Services
                     SupportedCultureCodes,
                     cultureCode =>
                     {
-                        var callerCulture = Thread.CurrentThread.CurrentCulture;
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(cultureCode);
-                        try
+                        var appProfileTypes = Repository.GetApplicationProfileTypes(true);
+                        foreach(var appProfileType in appProfileTypes)
                         {
-                            var appProfileTypes = Repository.GetApplicationProfileTypes(true);
-                            foreach(var appProfileType in appProfileTypes)
-                            {
-                                var plugin = Plugins.FirstOrDefault(p => ((IDeviceType) p).Name == appProfileType.DeviceType.Name);
-                                LocalizePropertyOptionList(plugin, appProfileType.Properties, cultureCode, "APTP");
-                                LocalizePropertyOptionList(plugin, appProfileType.DeviceType.Properties, cultureCode, "DTP");
-                            }
-                            // A reload while the culture is still cached replaces the earlier list.
-                            LocalizedAppTypes[cultureCode] = appProfileTypes;
-                            Logger.LogInformation($"Added localized application types for culture {cultureCode}.");
+                            var plugin = Plugins.FirstOrDefault(p => ((IDeviceType) p).Name == appProfileType.DeviceType.Name);
+                            LocalizePropertyOptionList(plugin, appProfileType.Properties, cultureCode, "APTP");
+                            LocalizePropertyOptionList(plugin, appProfileType.DeviceType.Properties, cultureCode, "DTP");
                         }
-                        finally
-                        {
-                            Thread.CurrentThread.CurrentCulture = callerCulture;
-                        }
+                        // A reload while the culture is still cached replaces the earlier list.
+                        LocalizedAppTypes[cultureCode] = appProfileTypes;
+                        Logger.LogInformation($"Added localized application types for culture {cultureCode}.");
                     });
             }
             catch (AggregateException e)

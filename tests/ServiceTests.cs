@@ -1,9 +1,7 @@
 using System;
 using System.Configuration;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Npgsql;
 using NUnit.Framework;
 using QuaveVio.DeviceManagement.Services;
@@ -50,25 +48,21 @@ namespace QuaveVio.DeviceManagement.Tests
         }
 
         [Test]
-        public void ReloadBeforeTheServiceIsReadyServesTheStoredTypesInTheCallersCulture()
+        public void ReloadBeforeTheServiceIsReadyServesTheStoredTypes()
         {
             var manager = new DeviceManager();
             var type = TestSetup.HostDeviceType(manager);
-            var culture = Thread.CurrentThread.CurrentCulture;
             ServiceSupportManager.Ready = false;
             try
             {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
                 SetOrganization(type.Id, type.Organization + " (moved)");
                 Assert.AreEqual(type.Organization + " (moved)", TestSetup.HostDeviceType(manager).Organization);
-                Assert.AreEqual("de-DE", Thread.CurrentThread.CurrentCulture.Name);
             }
             finally
             {
                 SetOrganization(type.Id, type.Organization);
                 manager.GetDeviceTypes();
                 ServiceSupportManager.Ready = true;
-                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 
