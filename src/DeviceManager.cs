@@ -1316,12 +1316,12 @@ namespace QuaveVio.DeviceManagement.Services
 
         internal static string Encrypt(string value)
         {
-            if (!string.IsNullOrEmpty(value) && value.StartsWith(_encryptionToken) && value.EndsWith(_encryptionToken))
-            {
-                return value;
-            }
             if (!string.IsNullOrEmpty(value))
             {
+                if (value.StartsWith(_encryptionToken) && value.EndsWith(_encryptionToken))
+                {
+                    return value;
+                }
                 string tempKey = TripleDesCrypt.Encrypt(value, _cryptKey);
                 return _encryptionToken + tempKey + _encryptionToken;
             }

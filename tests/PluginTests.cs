@@ -38,13 +38,13 @@ namespace QuaveVio.DeviceManagement.Tests
             _manager.DeleteFolderItem("HostDevice", renamed, false);
             CollectionAssert.DoesNotContain(_manager.GetFolderItems("HostDevice").Select(i => i.Name).ToList(), renamed);
 
-            string folder = TestSetup.Unique("folder"), other = TestSetup.Unique("other") + ".bin";
+            string folder = TestSetup.Unique("folder"), other = Path.Combine(Path.GetDirectoryName(item.FullPath), TestSetup.Unique("other") + ".bin");
             _manager.SaveFile("HostDevice", name, new byte[] { 1 }, Path.Combine(folder, "inner"));
-            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(item.FullPath), other), new byte[] { 1 });
+            File.WriteAllBytes(other, new byte[] { 1 });
             _manager.SaveFile("HostDevice", name, new byte[] { 1 });
             var configFile = _manager.GetDeviceType(TestSetup.HostDeviceType(_manager).Id).Properties.Single(p => p.Name == "ConfigFile");
-            CollectionAssert.DoesNotContain(configFile.SelectOptions.Select(o => o.Name).ToList(), other, "the plug-in leaves out files it does not allow");
-            File.Delete(Path.Combine(Path.GetDirectoryName(item.FullPath), other));
+            CollectionAssert.DoesNotContain(configFile.SelectOptions.Select(o => o.Name).ToList(), Path.GetFileName(other), "the plug-in leaves out files it does not allow");
+            File.Delete(other);
             _manager.DeleteFolderItem("HostDevice", name, false);
             _manager.DeleteFolderItem("HostDevice", folder, true);
             CollectionAssert.DoesNotContain(_manager.GetFolderItems("HostDevice").Select(i => i.Name).ToList(), folder, "a folder with a subfolder is deleted");
