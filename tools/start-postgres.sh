@@ -10,7 +10,11 @@ if [ ! -f "$DIR/PG_VERSION" ]; then
   rm -rf "$DIR"; mkdir -p "$DIR"; chown postgres "$DIR"
   su postgres -c "initdb -D '$DIR' -U postgres --auth=trust" >/dev/null
 fi
-su postgres -c "pg_ctl -D '$DIR' status" >/dev/null 2>&1 || su postgres -c "pg_ctl -D '$DIR' -o '-p $PORT -k /tmp -c listen_addresses=localhost' -l '$DIR/server.log' -w start" >/dev/null
+# A server counts as running only when it answers; lock files left by an ended run go.
+if ! psql -h localhost -p "$PORT" -U postgres -tc "SELECT 1" >/dev/null 2>&1; then
+  rm -f "$DIR/postmaster.pid" "/tmp/.s.PGSQL.$PORT.lock"
+  su postgres -c "pg_ctl -D '$DIR' -o '-p $PORT -k /tmp -c listen_addresses=localhost' -l '$DIR/server.log' -w start" >/dev/null
+fi
 psql -h localhost -p "$PORT" -U postgres -tc "SELECT 1 FROM pg_database WHERE datname='devicemanagement'" | grep -q 1 \
   || psql -h localhost -p "$PORT" -U postgres -qc "CREATE DATABASE devicemanagement"
 echo "PostgreSQL on localhost:$PORT, database devicemanagement"
