@@ -1,9 +1,8 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using Npgsql;
 using NUnit.Framework;
+using QuaveVio.DeviceManagement.Repositories;
 using QuaveVio.DeviceManagement.Services;
 
 namespace QuaveVio.DeviceManagement.Tests
@@ -68,14 +67,10 @@ namespace QuaveVio.DeviceManagement.Tests
 
         private static void SetOrganization(int deviceTypeId, string organization)
         {
-            using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["DeviceManagement"].ConnectionString))
-            using (var command = new NpgsqlCommand("UPDATE device_type SET organization = @organization WHERE id = @id", connection))
-            {
-                connection.Open();
-                command.Parameters.AddWithValue("organization", organization);
-                command.Parameters.AddWithValue("id", deviceTypeId);
-                command.ExecuteNonQuery();
-            }
+            var repository = new SqlRepository();
+            var deviceType = repository.GetDeviceType(deviceTypeId);
+            deviceType.Organization = organization;
+            repository.UpdateDeviceType(deviceTypeId, deviceType);
         }
 
         [Test]
