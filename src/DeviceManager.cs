@@ -719,7 +719,6 @@ namespace QuaveVio.DeviceManagement.Services
                     {
                         foreach (var d in devices)
                         {
-                            Action<IActionContext> updateAction = new Action<IActionContext>(UpdateActionStatus);
                             var appProf = d.ApplicationProfileId != appProfileId ? GetApplicationProfile(d.ApplicationProfileId) : appProfile;
 
                             var queueStart = new ActionQueueStart()
@@ -727,7 +726,7 @@ namespace QuaveVio.DeviceManagement.Services
                                 Action = action,
                                 Device = d,
                                 ApplicationProfile = appProf,
-                                StatusUpdateCallback = (Action<IActionContext>)updateAction,
+                                StatusUpdateCallback = new Action<IActionContext>(UpdateActionStatus),
                                 ProgressUpdateCallback = new Action<IActionContext>(UpdateProgresStatus),
                             };
 
@@ -800,7 +799,6 @@ namespace QuaveVio.DeviceManagement.Services
             {
                 try
                 {
-                    var logger = AppContainer.Instance.Dependencies.Resolve<IAppLog>("appLog");
                     var repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
 
                     var job = repository.GetJob(actionContext.JobId);
@@ -2205,7 +2203,7 @@ namespace QuaveVio.DeviceManagement.Services
                 var validatedProps = GetPropertyDefinitions(this.OnBeforeValidateDeviceProperties(device, appProfile));
                 var filteredProperties = FilterPropertyDefinitions(schemaProps.ToList(), validatedProps);
                 var returnProperties = Validator.ValidateProperties(device.Properties, validatedProps);
-                var newProps = filteredProperties.Select(propDef => (PropertyDefinition)propDef).Select(propDef => QuaveVio.DeviceManagement.Model.ModelExtensions.ToProperty(propDef)).Cast<IProperty>().ToList();
+                var newProps = filteredProperties.Cast<PropertyDefinition>().Select(propDef => ModelExtensions.ToProperty(propDef)).Cast<IProperty>().ToList();
                 device.Properties = MergeBackProperties(newProps, returnProperties);
             }
 

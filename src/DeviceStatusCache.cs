@@ -228,8 +228,7 @@ namespace QuaveVio.DeviceManagement.Services
                     if(context.JobStatus == JobStatusCode.Completed)
                     {
                         // Only update the cache for actuall device status update (i.e., not exxceptions)
-                        // A ReturnCode of -100 is skipped.
-                        if(context.ReturnCode != -100)
+                        if(context.ReturnCode != ActionProcessor.ExceptionReturnCode)
                             _deviceCache.TryUpdate(context.Device.Id, new DeviceStatusInfo()
                                 {
                                     StatusCode = (context.ReturnCode.HasValue && context.ReturnCode < 0 ? context.ReturnCode.Value : context.DeviceStatus.Code),

@@ -43,7 +43,7 @@ namespace QuaveVio.DeviceManagement.Services
                 }
                 Parallel.ForEach(ParseFile(tmpFile), device =>
                     {
-                        var newDevice = (Device)null;
+                        Device newDevice = null;
                         var importStatus = new ImportStatus { Succeeded = false, ErrorMessage = "" };
                         try
                         {
@@ -62,7 +62,7 @@ namespace QuaveVio.DeviceManagement.Services
                                 throw new ObjectNotFoundException(String.Format(Strings.ApplicationProfileTypeNotFoundMessage, appProfile.Name));
                             }
 
-                            var group = (DeviceGroup)null;
+                            DeviceGroup group = null;
                             if (!String.IsNullOrEmpty(device.DeviceGroup))
                             {
                                 group = GetCachedDeviceGroup(groupCache, device.DeviceGroup, appProfile.Id, null);
@@ -237,7 +237,7 @@ namespace QuaveVio.DeviceManagement.Services
         }
         DeviceGroup GetCachedDeviceGroup(ConcurrentBag<DeviceGroup> cache, string groupName, int? applicationProfileId, int? groupId)
         {
-            var group = (DeviceGroup)null;
+            DeviceGroup group = null;
             if (!String.IsNullOrEmpty(groupName) && applicationProfileId.HasValue)
             {
                 group = cache.FirstOrDefault(g => g.Name == groupName && g.ApplicationProfileId == applicationProfileId);
@@ -275,7 +275,7 @@ namespace QuaveVio.DeviceManagement.Services
 
         ApplicationProfile GetCachedApplicationProfile(ConcurrentBag<ApplicationProfile> cache, string applicationProfileName, int? applicationProfileId)
         {
-            var appProfile = (ApplicationProfile)null;
+            ApplicationProfile appProfile = null;
             if (!String.IsNullOrEmpty(applicationProfileName))
             {
                 appProfile = cache.FirstOrDefault(p => p.Name == applicationProfileName);
@@ -331,7 +331,7 @@ namespace QuaveVio.DeviceManagement.Services
         public List<ImportStatus> ImportDevices(DeviceType deviceType, int applicationProfileId, string omServerAddress = "", int deviceGroupId = 0)
         {
             var imports = new List<ImportStatus>();
-            var omDevices = (List<OMDevice>)null;
+            List<OMDevice> omDevices = null;
             if (!String.IsNullOrEmpty(omServerAddress))
             {
                 var mfdtype = QuaveVioOMInterface.MFDType.Unknown;

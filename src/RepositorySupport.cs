@@ -177,7 +177,7 @@ namespace QuaveVio.DeviceManagement.Services {
                         // Extract the resource strings.
                         {
                             // Extract the resource strings into a dictionary.
-                            _logger.LogInformation(String.Format("Extracting resource strings for plug-in {0} covering {1} languages (including English).", plugin.Name, (ServiceCache.SupportedCultureCodes).Count()));
+                            _logger.LogInformation(String.Format("Extracting resource strings for plug-in {0} covering {1} languages (including English).", plugin.Name, ServiceCache.SupportedCultureCodes.Count()));
                             var extractedStrings = new ConcurrentBag<TranslationData>();
                             // Each culture runs in its own iteration; a plug-in whose Resources is
                             // null logs once per culture and contributes nothing.
@@ -350,7 +350,7 @@ namespace QuaveVio.DeviceManagement.Services {
                     {
                         if (!extractedStrings.Contains(translationData))
                         {
-                            extractedStrings.Add(new TranslationData(plugin.Name, propertyDef.Id, objectType + String.Format("-{0}", index), cultureInfo.CultureCode(), name, translatedValue));
+                            extractedStrings.Add(translationData);
                         }
                     }
                 }
@@ -497,8 +497,7 @@ namespace QuaveVio.DeviceManagement.Services {
                     _logger.LogInformation("Merging plug-in device type properties with those of the previous plug-in persisted by data repository.");
                     // The merge changes mergedType's own list in place, so the result is already
                     // on mergedType when the task ends.
-                    var mergeProperties = mergedType.Properties;
-                    mergeProperties = MergeProperties(deviceType, deviceType.Properties, mergeProperties);
+                    MergeProperties(deviceType, deviceType.Properties, mergedType.Properties);
                 }
             });
 
@@ -514,8 +513,7 @@ namespace QuaveVio.DeviceManagement.Services {
                     mergedType.ApplicationDefinition.Id = deviceType.ApplicationDefinition.Id;
                     mergedType.ApplicationDefinition.DeviceTypeId = deviceType.ApplicationDefinition.DeviceTypeId;
                     _logger.LogInformation("Merging plug-in application profile properties with those of the previous plug-in persisted by data repository.");
-                    var mergeProperties = mergedType.ApplicationDefinition.Properties;
-                    mergeProperties = MergeProperties(deviceType, deviceType.ApplicationDefinition.Properties, mergeProperties);
+                    MergeProperties(deviceType, deviceType.ApplicationDefinition.Properties, mergedType.ApplicationDefinition.Properties);
                 }
             });
 
@@ -525,8 +523,7 @@ namespace QuaveVio.DeviceManagement.Services {
                 if (deviceType.Actions != null)
                 {
                     _logger.LogInformation("Merging plug-in actions with those of the previous plug-in persisted by data repository.");
-                    var mergeActions = mergedType.Actions;
-                    mergeActions = MergeActions(deviceType, deviceType.Actions, mergeActions);
+                    MergeActions(deviceType, deviceType.Actions, mergedType.Actions);
                 }
             });
 
@@ -704,7 +701,7 @@ namespace QuaveVio.DeviceManagement.Services {
             deviceTypes = null;
             if (appProfileTypes == null)
             {
-                appProfileTypes = new List<Model.ApplicationProfileType>();
+                appProfileTypes = new List<ApplicationProfileType>();
             }
             if (appProfileTypes.Count() > 0)
             {

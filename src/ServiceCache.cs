@@ -161,7 +161,7 @@ namespace QuaveVio.DeviceManagement.Services
                         var appProfileTypes = Repository.GetApplicationProfileTypes(true);
                         foreach(var appProfileType in appProfileTypes)
                         {
-                            var plugin = Plugins.FirstOrDefault(p => ((IDeviceType) p).Name == appProfileType.DeviceType.Name);
+                            var plugin = Plugins.FirstOrDefault(p => p.Name == appProfileType.DeviceType.Name);
                             LocalizePropertyOptionList(plugin, appProfileType.Properties, cultureCode, "APTP");
                             LocalizePropertyOptionList(plugin, appProfileType.DeviceType.Properties, cultureCode, "DTP");
                         }
@@ -266,14 +266,12 @@ namespace QuaveVio.DeviceManagement.Services
         {
             foreach (var appProfileType in appProfileTypes)
             {
-                // Every plugin is cast to IDeviceType, so each registered plugin must implement
-                // it, or this throws InvalidCastException.
-                var plugin = Plugins.ToList().Find(p => ((IDeviceType)p).Name == appProfileType.DeviceType.Name);
+                var plugin = Plugins.ToList().Find(p => p.Name == appProfileType.DeviceType.Name);
                 var appProfileProperties = appProfileType.Properties.ToList();
                 var devicePropertyDefinitions = appProfileType.DeviceType.Properties.ToList();
                 if (plugin != null)
                 {
-                    foreach (var prop in ((IDeviceType)plugin).Properties)
+                    foreach (var prop in plugin.Properties)
                     {
                         var foundTypeProp = devicePropertyDefinitions.Find(dp => dp.Name == prop.Name);
                         if (foundTypeProp != null)
@@ -284,7 +282,7 @@ namespace QuaveVio.DeviceManagement.Services
                             foundTypeProp.Hidden = prop.Hidden;
                         }
                     }
-                    foreach (var prop in ((IDeviceType)plugin).ApplicationDefinition.Properties)
+                    foreach (var prop in plugin.ApplicationDefinition.Properties)
                     {
                         var foundProfileProp = appProfileProperties.Find(ap => ap.Name ==  prop.Name);
                         if (foundProfileProp != null)

@@ -16,9 +16,7 @@ namespace QuaveVio.DeviceManagement.Services
     {
         public static void ValidateDevice(IDevice device)
         {
-            // The device must also implement IDeviceConfiguration, since its name is read through
-            // that cast.
-            if (string.IsNullOrEmpty(((IDeviceConfiguration)device).Name))
+            if (string.IsNullOrEmpty(device.Name))
             {
                 throw new ValidationException(Strings.DeviceNotFoundMessage);
             }
@@ -32,14 +30,14 @@ namespace QuaveVio.DeviceManagement.Services
 
         public static void ValidateDeviceGroup(IDeviceGroup group)
         {
-            if (string.IsNullOrEmpty(((IDeviceConfiguration)group).Name))
+            if (string.IsNullOrEmpty(group.Name))
             {
                 throw new ValidationException(Strings.DeviceGroupNotFoundMessage);
             }
 
             if (Util.DeviceGroupExists(group))
             {
-                throw new ValidationException(string.Format(Strings.DeviceGroupTakenMessage, ((IDeviceConfiguration)group).Name));
+                throw new ValidationException(string.Format(Strings.DeviceGroupTakenMessage, group.Name));
             }
         }
 
