@@ -35,7 +35,7 @@ namespace QuaveVio.DeviceManagement.Services
         private DeviceStatusCache _deviceStatusCache = null;
 
         private List<IDeviceType> _plugins = null;
-        ConcurrentDictionary<int, List<IFolderItem>> _deviceTypeCache = null;
+        ConcurrentDictionary<int, List<IFolderItem>> _folderItemCache = null;
 
         // Flag: Has Dispose already been called?
         private bool _disposed = false;
@@ -58,7 +58,7 @@ namespace QuaveVio.DeviceManagement.Services
                 _actionProcessor.Initialize(_plugins, _unexpectedErrorHandler);
                 _repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
                 _deviceStatusCache = new DeviceStatusCache(this);
-                _deviceTypeCache = new ConcurrentDictionary<int, List<IFolderItem>>();
+                _folderItemCache = new ConcurrentDictionary<int, List<IFolderItem>>();
 
                 // Initialize cache
                 GetAllFolderItems();
@@ -93,13 +93,13 @@ namespace QuaveVio.DeviceManagement.Services
                 //keep only the device types whose plugin handles file management events
                 List<DeviceType> returnList = GetDeviceTypes();
 
-                var temp = returnList.SelectMany(deviceType => _plugins,
+                var dynamicTypes = returnList.SelectMany(deviceType => _plugins,
                     (deviceType, plugin) => new { deviceType, plugin })
                 .Where(a => a.deviceType.Name == a.plugin.Name && a.plugin is IHaveFileManagementEvents)
                 .Select(a => a.deviceType);
 
                 var deviceTypes = new List<IDeviceType>();
-                deviceTypes.AddRange(temp);
+                deviceTypes.AddRange(dynamicTypes);
 
                 return deviceTypes.Cast<DeviceType>().ToList();
             }
@@ -127,7 +127,7 @@ namespace QuaveVio.DeviceManagement.Services
                 var plugin = GetDynamicPlugin<IHaveFileManagementEvents>(deviceType.Name);
                 if (plugin != null)
                 {
-                    var items = _deviceTypeCache.GetOrAdd(deviceType.Id, this.GetFolderItems);
+                    var items = _folderItemCache.GetOrAdd(deviceType.Id, this.GetFolderItems);
                     deviceType.Properties = plugin.ProcessPropertyDefinitions(items, new List<IPropertyDefinition>(deviceType.Properties));
                 }
             }
@@ -144,7 +144,7 @@ namespace QuaveVio.DeviceManagement.Services
                 IHaveFileManagementEvents plugin = this.GetDynamicPlugin<IHaveFileManagementEvents>(deviceType.Name);
                 if (plugin != null)
                 {
-                    var items = _deviceTypeCache.GetOrAdd(deviceType.Id, this.GetFolderItems);
+                    var items = _folderItemCache.GetOrAdd(deviceType.Id, this.GetFolderItems);
                     deviceType.Properties = plugin.ProcessPropertyDefinitions(items, new List<IPropertyDefinition>(deviceType.Properties));
                 }
             }
@@ -354,10 +354,10 @@ namespace QuaveVio.DeviceManagement.Services
 
                 var deviceType = this.GetDeviceType(deviceGroup.DeviceTypeId);
 
-                IEnumerable<IProperty> group = deviceGroup.Properties;
-                LookupPropertyDefinitions(ref group, deviceType.Properties);
-                DecryptMaskedProperties(ref group);
-                deviceGroup.Properties = group;
+                IEnumerable<IProperty> groupProps = deviceGroup.Properties;
+                LookupPropertyDefinitions(ref groupProps, deviceType.Properties);
+                DecryptMaskedProperties(ref groupProps);
+                deviceGroup.Properties = groupProps;
 
                 foreach (var dev in deviceGroup.Devices)
                 {
@@ -382,10 +382,10 @@ namespace QuaveVio.DeviceManagement.Services
 
                 var deviceType = this.GetDeviceType(deviceGroup.DeviceTypeId);
 
-                IEnumerable<IProperty> group = deviceGroup.Properties;
-                LookupPropertyDefinitions(ref group, deviceType.Properties);
-                EncryptMaskedProperties(ref group);
-                deviceGroup.Properties = group;
+                IEnumerable<IProperty> groupProps = deviceGroup.Properties;
+                LookupPropertyDefinitions(ref groupProps, deviceType.Properties);
+                EncryptMaskedProperties(ref groupProps);
+                deviceGroup.Properties = groupProps;
 
                 deviceGroup.Id = _repository.AddDeviceGroup(deviceGroup);
                 foreach (IDevice device in deviceGroup.Devices)
@@ -419,18 +419,18 @@ namespace QuaveVio.DeviceManagement.Services
                 var deviceType = GetDeviceType(deviceGroup.DeviceTypeId);
                 var appProfile = GetApplicationProfile(deviceGroup.ApplicationProfileId);
 
-                IEnumerable<IProperty> group = deviceGroup.Properties;
-                LookupPropertyDefinitions(ref group, deviceType.Properties);
+                IEnumerable<IProperty> groupProps = deviceGroup.Properties;
+                LookupPropertyDefinitions(ref groupProps, deviceType.Properties);
 
                 var validatedProperties = GetPropertyDefinitions(OnBeforeValidateDeviceGroupProperties(deviceGroup, appProfile));
                 var filteredProperties = FilterProperties(deviceGroup.Properties.ToList(), validatedProperties);
                 var returnProperties = Validator.ValidateProperties(deviceGroup.Properties, validatedProperties);
                 deviceGroup.Properties = MergeBackProperties(filteredProperties, returnProperties);
 
-                group = deviceGroup.Properties;
-                LookupPropertyDefinitions(ref group, deviceType.Properties);
-                EncryptMaskedProperties(ref group);
-                deviceGroup.Properties = group;
+                groupProps = deviceGroup.Properties;
+                LookupPropertyDefinitions(ref groupProps, deviceType.Properties);
+                EncryptMaskedProperties(ref groupProps);
+                deviceGroup.Properties = groupProps;
 
                 _repository.UpdateDeviceGroup(deviceGroupId, deviceGroup);
                 OnAfterSaveDeviceGroup(deviceGroupId);
@@ -618,7 +618,7 @@ namespace QuaveVio.DeviceManagement.Services
             try
             {
 
-                Task taskOne = Task.Factory.StartNew(() =>
+                Task configTask = Task.Factory.StartNew(() =>
                 {
                     if (deviceConfig.Type == ConfigurationType.Device)
                     {
@@ -641,10 +641,10 @@ namespace QuaveVio.DeviceManagement.Services
                     appProfileId = deviceGroup.ApplicationProfileId;
                 });
 
-                Task.WaitAll(taskOne); //true is there is a dependency on the main task (changed to a task wait so only this thread nukes out if there is a problem)
+                Task.WaitAll(configTask); //true is there is a dependency on the main task (changed to a task wait so only this thread nukes out if there is a problem)
 
                 //Start Task after config has been pulled
-                Task taskTwo = Task.Factory.StartNew(() =>
+                Task actionTask = Task.Factory.StartNew(() =>
                 {
                     var deviceType = this.GetDeviceType(deviceTypeId);
 
@@ -659,7 +659,7 @@ namespace QuaveVio.DeviceManagement.Services
                 });
 
                 //Start Task after config has been pulled
-                Task taskThree = Task.Factory.StartNew(() =>
+                Task appProfileTask = Task.Factory.StartNew(() =>
                 {
                     //Finds the parent application profile for inherited properties
                     appProfile = GetApplicationProfile(appProfileId);
@@ -667,7 +667,7 @@ namespace QuaveVio.DeviceManagement.Services
                 });
 
                 //Start Task after config has been pulled
-                Task taskFour = Task.Factory.StartNew(() =>
+                Task devicesTask = Task.Factory.StartNew(() =>
                 {
                     devices = new List<IDevice>();
 
@@ -699,10 +699,10 @@ namespace QuaveVio.DeviceManagement.Services
                                 d.Properties = d.Properties.MergeProperties(deviceGroup.Properties, PropertyMergeOptions.ApplyGroupProperties);
                             }
 
-                            IEnumerable<IProperty> dev = d.Properties;
-                            LookupPropertyDefinitions(ref dev, deviceType.Properties);
-                            DecryptMaskedProperties(ref dev);
-                            d.Properties = dev;
+                            IEnumerable<IProperty> deviceProps = d.Properties;
+                            LookupPropertyDefinitions(ref deviceProps, deviceType.Properties);
+                            DecryptMaskedProperties(ref deviceProps);
+                            d.Properties = deviceProps;
 
                             devices.Add(d);
                         }
@@ -711,7 +711,7 @@ namespace QuaveVio.DeviceManagement.Services
                 });
 
                 //When all the previous actions are complete, perform the desired action
-                Task<Guid> taskFive = Task.Factory.ContinueWhenAll(new Task[] { taskTwo, taskThree, taskFour }, (data) =>
+                Task<Guid> queueTask = Task.Factory.ContinueWhenAll(new Task[] { actionTask, appProfileTask, devicesTask }, (data) =>
                 {
                     Task.WaitAll(data);
                     var jobId = new Guid();
@@ -764,9 +764,9 @@ namespace QuaveVio.DeviceManagement.Services
 
                 });
 
-                taskFive.Wait();
+                queueTask.Wait();
 
-                return taskFive.Result;
+                return queueTask.Result;
             }
             catch (AggregateException ae)
             {
@@ -1009,9 +1009,9 @@ namespace QuaveVio.DeviceManagement.Services
                 try
                 {
                     // Due to threading, getting new residual service references
-                    var _repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
+                    var repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
 
-                    Job job = _repository.GetJob(actionContext.JobId);
+                    Job job = repository.GetJob(actionContext.JobId);
 
                     switch (actionContext.JobStatus)
                     {
@@ -1019,32 +1019,32 @@ namespace QuaveVio.DeviceManagement.Services
                             if (actionContext.Device.MaintainsState == true)
                             {
                                 //Load the device config before the action was performed, just in case it might have been replaced with a new device properties config object.
-                                var newDevice = _repository.GetDevice(actionContext.Device.Id);
-                                var deviceType = _repository.GetDeviceType(actionContext.Device.DeviceTypeId);
+                                var newDevice = repository.GetDevice(actionContext.Device.Id);
+                                var deviceType = repository.GetDeviceType(actionContext.Device.DeviceTypeId);
                                 if (newDevice != null)
                                 {
                                     newDevice.Password = Decrypt(newDevice.Password);
 
-                                    IEnumerable<IProperty> dev = newDevice.Properties;
-                                    LookupPropertyDefinitions(ref dev, deviceType.Properties);
-                                    DecryptMaskedProperties(ref dev);
-                                    newDevice.Properties = dev;
+                                    IEnumerable<IProperty> deviceProps = newDevice.Properties;
+                                    LookupPropertyDefinitions(ref deviceProps, deviceType.Properties);
+                                    DecryptMaskedProperties(ref deviceProps);
+                                    newDevice.Properties = deviceProps;
                                 }
 
-                                var newAppProfile = _repository.GetApplicationProfile(actionContext.ApplicationProfile.Id);
+                                var newAppProfile = repository.GetApplicationProfile(actionContext.ApplicationProfile.Id);
 
                                 if (newDevice != null)
                                 {
                                     actionContext.Device.Properties = newDevice.Properties;
                                     if (actionContext.Device.InheritProperties)
                                     {
-                                        var group = _repository.GetDeviceGroup(newDevice.ParentId ?? 0, true, false);
+                                        var group = repository.GetDeviceGroup(newDevice.ParentId ?? 0, true, false);
                                         group.Password = Decrypt(group.Password);
 
-                                        IEnumerable<IProperty> grp = group.Properties;
-                                        LookupPropertyDefinitions(ref grp, deviceType.Properties);
-                                        DecryptMaskedProperties(ref grp);
-                                        group.Properties = grp;
+                                        IEnumerable<IProperty> groupProps = group.Properties;
+                                        LookupPropertyDefinitions(ref groupProps, deviceType.Properties);
+                                        DecryptMaskedProperties(ref groupProps);
+                                        group.Properties = groupProps;
 
                                         actionContext.Device.Properties = actionContext.Device.Properties.MergeProperties(group.Properties, PropertyMergeOptions.ApplyGroupProperties);
                                         actionContext.Device.Username = group.Username;
@@ -1059,25 +1059,25 @@ namespace QuaveVio.DeviceManagement.Services
                             }
 
                             job.Status = actionContext.JobStatus;
-                            _repository.UpdateJob(job);
+                            repository.UpdateJob(job);
                             break;
                         case JobStatusCode.Completed:
                             job.Status = JobStatusCode.Completed;
 
-                            _repository.LogJobCompletion(job, actionContext as ActionContext);
+                            repository.LogJobCompletion(job, actionContext as ActionContext);
 
                             if (actionContext.Result != null)
                             {
                                 if (actionContext.Result.UpdatedProperties != null && actionContext.Result.UpdatedProperties.Count() > 0)
                                 {
-                                    var deviceType = _repository.GetDeviceType(actionContext.Device.DeviceTypeId);
+                                    var deviceType = repository.GetDeviceType(actionContext.Device.DeviceTypeId);
                                     UpdatePropertiesFromAction(actionContext.Device, actionContext.Result.UpdatedProperties, deviceType);
                                 }
                             }
                             break;
                         default:
                             job.Status = actionContext.JobStatus;
-                            _repository.UpdateJob(job);
+                            repository.UpdateJob(job);
                             break;
                     }
                 }
@@ -1108,10 +1108,10 @@ namespace QuaveVio.DeviceManagement.Services
         {
             using (new Tracer("Trace Performance Category"))
             {
-                var _repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
-                var _logger = AppContainer.Instance.Dependencies.Resolve<IAppLog>("appLog");
+                var repository = AppContainer.Instance.Dependencies.Resolve<IDataRepository>();
+                var logger = AppContainer.Instance.Dependencies.Resolve<IAppLog>("appLog");
 
-                _logger.LogInformation(string.Format("Performed device action has returned {0} properties to update.", updatedProperties.Count()));
+                logger.LogInformation(string.Format("Performed device action has returned {0} properties to update.", updatedProperties.Count()));
 
                 try
                 {
@@ -1122,12 +1122,12 @@ namespace QuaveVio.DeviceManagement.Services
                         prop.Definition = deviceType.Properties.First(d => d.Name == prop.Name);
                     }
 
-                    _repository.UpdateDeviceProperties(device.Id, updatedProperties.Cast<Property>().ToList());
-                    _logger.LogInformation(string.Format("Updated device {0} internal/shared properties successfully.", device.Name));
+                    repository.UpdateDeviceProperties(device.Id, updatedProperties.Cast<Property>().ToList());
+                    logger.LogInformation(string.Format("Updated device {0} internal/shared properties successfully.", device.Name));
                 }
                 catch (Exception e)
                 {
-                    _logger.LogInformation(string.Format("Updating internal/shared properties on device {0} failed.", device.Name));
+                    logger.LogInformation(string.Format("Updating internal/shared properties on device {0} failed.", device.Name));
                     if (ExceptionPolicy.HandleException(e, "Plugin Policy"))
                     {
                         throw;
@@ -1377,7 +1377,7 @@ namespace QuaveVio.DeviceManagement.Services
                 {
                     var items = EnumerateFolderItems(plugin.Name);
                     var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
-                    _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
+                    _folderItemCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
                     plugin.Properties = plugin.ProcessPropertyDefinitions(newItems, new List<IPropertyDefinition>(plugin.Properties));
                 }
                 catch (Exception e)
@@ -1400,7 +1400,7 @@ namespace QuaveVio.DeviceManagement.Services
                 // process with root items
                 items = EnumerateFolderItems(deviceTypeName);
                 var rootItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
-                _deviceTypeCache.AddOrUpdate(plugin.Id, rootItems, (key, existingVal) => rootItems);
+                _folderItemCache.AddOrUpdate(plugin.Id, rootItems, (key, existingVal) => rootItems);
             }
 
             return newItems.Select(item => new FolderItem(item)).ToList();
@@ -1492,7 +1492,7 @@ namespace QuaveVio.DeviceManagement.Services
 
             var items = EnumerateFolderItems(deviceTypeName);
             var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
-            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
+            _folderItemCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         public void RenameFolderItem(string deviceTypeName, string oldName, string newName, bool isFolder, string subFolder = null)
@@ -1529,7 +1529,7 @@ namespace QuaveVio.DeviceManagement.Services
             }
             var items = EnumerateFolderItems(deviceTypeName);
             var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
-            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
+            _folderItemCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         public void SaveFile(string deviceTypeName, string fileName, byte[] arrBytes, string subFolder = null)
@@ -1549,7 +1549,7 @@ namespace QuaveVio.DeviceManagement.Services
 
             var items = EnumerateFolderItems(deviceTypeName);
             var newItems = plugin.ProcessFolderItems(new List<IFolderItem>(items));
-            _deviceTypeCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
+            _folderItemCache.AddOrUpdate(plugin.Id, newItems, (key, existingVal) => newItems);
         }
 
         private string GetPluginFullPath(string deviceTypeName, string subFolder)
@@ -1605,13 +1605,13 @@ namespace QuaveVio.DeviceManagement.Services
             }
             else
             {
-                var finfo = new DirectoryInfo(path);
+                var dirInfo = new DirectoryInfo(path);
                 item = new FolderItem
                 {
-                    Name = finfo.Name,
+                    Name = dirInfo.Name,
                     IsFolder = true,
-                    DateModified = finfo.LastWriteTime,
-                    FullPath = finfo.FullName,
+                    DateModified = dirInfo.LastWriteTime,
+                    FullPath = dirInfo.FullName,
                 };
             }
 
@@ -1879,10 +1879,10 @@ namespace QuaveVio.DeviceManagement.Services
                     }
 
                     var deviceType = _repository.GetDeviceType(dev.DeviceTypeId);
-                    IEnumerable<IProperty> d = dev.Properties;
-                    LookupPropertyDefinitions(ref d, deviceType.Properties);
-                    DecryptMaskedProperties(ref d);
-                    dev.Properties = d;
+                    IEnumerable<IProperty> deviceProps = dev.Properties;
+                    LookupPropertyDefinitions(ref deviceProps, deviceType.Properties);
+                    DecryptMaskedProperties(ref deviceProps);
+                    dev.Properties = deviceProps;
                     var plugin = this.GetDynamicPlugin<IHaveDeleteEvents>(deviceType.Id);
                     if (plugin != null)
                     {
@@ -2155,9 +2155,9 @@ namespace QuaveVio.DeviceManagement.Services
 
             ServiceCache.LocalizePropertyOptionList(plugin, returnProps, Thread.CurrentThread.CurrentUICulture.TwoLetterISOLanguageName, translationObjectType);
 
-            IEnumerable<IProperty> par = result.AsEnumerable();
-            LookupPropertyDefinitions(ref par, returnProps);
-            result = par.ToList();
+            IEnumerable<IProperty> resultProperties = result.AsEnumerable();
+            LookupPropertyDefinitions(ref resultProperties, returnProps);
+            result = resultProperties.ToList();
             return result;
         }
 

@@ -348,10 +348,10 @@ namespace QuaveVio.DeviceManagement.Services
                 }
                 if (found)
                 {
-                    var interf = new QuaveVioOMInterface(omServerAddress, QuaveVioOMInterface.BindingType.BasicHttps);
+                    var omInterface = new QuaveVioOMInterface(omServerAddress, QuaveVioOMInterface.BindingType.BasicHttps);
                     try
                     {
-                        if (interf.GetDevices(mfdtype, ref omDevices) == QuaveVioOMInterface.ReturnCode.COMN_Failure)
+                        if (omInterface.GetDevices(mfdtype, ref omDevices) == QuaveVioOMInterface.ReturnCode.COMN_Failure)
                         {
                             var msg = Strings.OMContactErrorMessage;
                             _logger.Log(msg, TraceEventType.Error | TraceEventType.Information, new string[] { });
@@ -430,16 +430,16 @@ namespace QuaveVio.DeviceManagement.Services
         List<ImportDeviceModel> ParseFile(string filePath)
         {
             var devices = new List<ImportDeviceModel>();
-            using (var fileStream = new Kent.Boogaart.KBCsv.CsvReader(filePath))
+            using (var csvReader = new Kent.Boogaart.KBCsv.CsvReader(filePath))
             {
-                var header = fileStream.ReadHeaderRecord();
+                var header = csvReader.ReadHeaderRecord();
                 if (!header.Any())
                 {
                     throw new DeviceManagementException(Strings.ImportHeaderErrorMessage);
                 }
-                while (fileStream.HasMoreRecords)
+                while (csvReader.HasMoreRecords)
                 {
-                    var record = fileStream.ReadDataRecord();
+                    var record = csvReader.ReadDataRecord();
                     var importDevice = new ImportDeviceModel
                     {
                         IP = header.Contains("IP") ? record["IP"].Trim() : "",

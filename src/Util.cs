@@ -75,14 +75,14 @@ namespace QuaveVio.DeviceManagement.Services
             bool found = false;
             foreach (string gn in names)
             {
-                List<DeviceGroup> deviceGroup = dataRepository.SearchDeviceGroups(new DeviceGroupSearchCriteria { DeviceGroupName = gn, DeviceGroupNameMatch = StringMatchType.ExactIgnoreCase }).Items;
+                List<DeviceGroup> deviceGroups = dataRepository.SearchDeviceGroups(new DeviceGroupSearchCriteria { DeviceGroupName = gn, DeviceGroupNameMatch = StringMatchType.ExactIgnoreCase }).Items;
 
-                if (deviceGroup != null)
+                if (deviceGroups != null)
                 {
                     // This uses the same rule as for devices: an unsaved group (Id below 1)
                     // collides with any match, and a saved group collides only with a different
                     // Id.
-                    if (deviceGroup.Any(g => deviceGroupToCheck.Id < 1 || g.Id != deviceGroupToCheck.Id))
+                    if (deviceGroups.Any(g => deviceGroupToCheck.Id < 1 || g.Id != deviceGroupToCheck.Id))
                     {
                         found = true;
 

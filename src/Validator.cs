@@ -144,26 +144,26 @@ namespace QuaveVio.DeviceManagement.Services
         /// </summary>
         public static bool ValidatePropertyValue(IProperty property, DataType dataType)
         {
-            var y = true;
+            var isValid = true;
             switch (dataType)
             {
                 case DataType.Integer:
                     int i;
-                    y = int.TryParse(property.Value, out i);
+                    isValid = int.TryParse(property.Value, out i);
                     break;
                 case DataType.Boolean:
                     var b = false;
-                    y = bool.TryParse(property.Value, out b);
+                    isValid = bool.TryParse(property.Value, out b);
                     break;
                 case DataType.Decimal:
                     decimal d;
-                    y = decimal.TryParse(property.Value, out d);
+                    isValid = decimal.TryParse(property.Value, out d);
                     break;
                 default:
-                    y = true;
+                    isValid = true;
                     break;
             }                    
-            return y;
+            return isValid;
         }
     }
 }
