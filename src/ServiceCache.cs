@@ -266,7 +266,7 @@ namespace QuaveVio.DeviceManagement.Services
         {
             foreach (var appProfileType in appProfileTypes)
             {
-                var plugin = Plugins.ToList().Find(p => p.Name == appProfileType.DeviceType.Name);
+                var plugin = Plugins.FirstOrDefault(p => p.Name == appProfileType.DeviceType.Name);
                 var appProfileProperties = appProfileType.Properties.ToList();
                 var devicePropertyDefinitions = appProfileType.DeviceType.Properties.ToList();
                 if (plugin != null)
